@@ -317,14 +317,14 @@ namespace PythonEditor
                 Item(L.T("Izr&avnaj sav kod (dodaj # kraj)", "Flatte&n all code (add # end)"),
                      Keys.Control | Keys.Shift | Keys.R, FlattenAll),
                 new ToolStripSeparator(),
-                Item(L.T("Pročitaj po&datke o retku", "Read line in&formation"), Keys.Control | Keys.I, ReadLineInfo));
+                Item(L.T("Pročitaj po&datke o retku", "Read &line information"), Keys.Control | Keys.I, ReadLineInfo));
 
             AddMenu(L.T("&Pokretanje", "&Run"),
                 Item(L.T("&Pokreni (ili nastavi)", "&Run (or continue)"), Keys.F5, RunOrContinue),
                 Item(L.T("Pokreni u &konzoli", "Run in &console"), Keys.Control | Keys.F5, RunInConsole),
                 Item(L.T("&Zaustavi", "&Stop"), Keys.Shift | Keys.F5, StopAll, "Escape, Shift+F5"),
                 new ToolStripSeparator(),
-                Item(L.T("Provjeri &sintaksu (kompajliraj)", "Check &syntax (compile)"), Keys.F7, CheckSyntax),
+                Item(L.T("Provjeri &sintaksu (kompajliraj)", "Chec&k syntax (compile)"), Keys.F7, CheckSyntax),
                 Item(L.T("Prikaži sljedeću &grešku", "Show next &error"), Keys.F8, () => NextError(1)),
                 Item(L.T("Prikaži pr&ethodnu grešku", "Show pre&vious error"), Keys.Shift | Keys.F8, () => NextError(-1)),
                 Item(L.T("Pop&is svih grešaka", "&List of all errors"), Keys.Control | Keys.F8, ShowAllErrors),
@@ -386,7 +386,7 @@ namespace PythonEditor
                 darkItem,
                 new ToolStripSeparator(),
                 Item(L.T("Odaberi P&ython…", "Choose P&ython…"), Keys.Alt | Keys.Shift | Keys.Y, ChoosePython),
-                Item(L.T("&Jezik: hrvatski / English", "&Language: Croatian / English"), Keys.Alt | Keys.Shift | Keys.J, SwitchLanguage));
+                Item(L.T("&Jezik: hrvatski / English", "Lan&guage: Croatian / English"), Keys.Alt | Keys.Shift | Keys.J, SwitchLanguage));
 
             AddMenu(L.T("Po&moć", "&Help"),
                 Item(L.T("&Tipkovnički prečaci", "&Keyboard shortcuts"), Keys.F1, ShowHelp),

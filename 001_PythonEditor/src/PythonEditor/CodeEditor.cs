@@ -1,0 +1,25 @@
+using System.Windows.Forms;
+
+namespace PythonEditor
+{
+    // The code editor: plain text in a rich text control, which takes Tab itself so that
+    // MainForm can indent, and speaks through its Announcer.
+    internal sealed class CodeEditor : RichTextBox, ISpeaking
+    {
+        public readonly Announcer Announcer;
+
+        public CodeEditor()
+        {
+            AcceptsTab = true;
+            WordWrap = false;
+            HideSelection = false;
+            DetectUrls = false;
+            Announcer = new Announcer(this, e => AccessibilityNotifyClients(e, -1));
+        }
+
+        public void Say(string message)
+        {
+            Announcer.Say(message);
+        }
+    }
+}
