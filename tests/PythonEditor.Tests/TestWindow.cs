@@ -26,6 +26,7 @@ namespace PythonEditor.Tests
 
         public TestWindow(string code = null, Action<Settings> setup = null)
         {
+            Isolate();
             Settings.FolderOverride = Folder;
             Settings = Settings.Load();
             Settings.PythonPath = Python;
@@ -163,11 +164,29 @@ namespace PythonEditor.Tests
             }
         }
 
+        // Where the program keeps its data: a fresh folder for each test, never the user's own.
+        public static string Isolate()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NewFolder());
+            return AppInfo.DataFolder;
+        }
+
+        // The repository folder, where stubs/ is.
+        public static string Repository()
+        {
+            var folder = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(folder, "stubs"))) folder = Path.GetDirectoryName(folder);
+            return folder;
+        }
+
         public void Dispose()
         {
-            typeof(MainForm).GetField("modified", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Form, false);
-            Form.Close();
-            Form.Dispose();
+            if (!Form.IsDisposed)
+            {
+                typeof(MainForm).GetField("modified", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Form, false);
+                Form.Close();
+                Form.Dispose();
+            }
             dialogTimer.Dispose();
             Settings.FolderOverride = null;
         }
