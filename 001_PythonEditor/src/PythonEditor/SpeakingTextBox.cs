@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Forms;
 
 namespace PythonEditor
@@ -15,6 +16,17 @@ namespace PythonEditor
         public void Say(string message)
         {
             Announcer.Say(message);
+        }
+
+        // Mono's TextBox counts its lines from 1. These fields do not wrap, so a line is what
+        // the newlines before the index end, everywhere.
+        public override int GetLineFromCharIndex(int index)
+        {
+            string text = Text;
+            int line = 0;
+            for (int i = 0; i < Math.Min(index, text.Length); i++)
+                if (text[i] == '\n') line++;
+            return line;
         }
     }
 }
