@@ -70,13 +70,14 @@ namespace PythonEditor.Tests
         public List<string> Spoken => Field<List<string>>("messageHistory").Select(m => m.Substring(10)).ToList();
         public string Said => Spoken.LastOrDefault();
 
-        // A key as the window gets it: shortcuts go through its menu.
+        // A key as the window gets it: a menu shortcut clicks its item, as the menu does;
+        // other keys go through the window's own key handling.
         public void Press(Keys keys)
         {
-            Message message = new Message();
-            object[] arguments = { message, keys };
-            if (!(bool)typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, arguments))
-                MenuItems(Form.MainMenuStrip.Items).Single(i => i.ShortcutKeys == keys).PerformClick();
+            var item = MenuItems(Form.MainMenuStrip.Items).SingleOrDefault(i => i.ShortcutKeys == keys);
+            object[] arguments = { new Message(), keys };
+            if (item != null) item.PerformClick();
+            else Assert.True((bool)typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, arguments), "no command for " + keys);
             Pump(50);
         }
 

@@ -362,7 +362,7 @@ namespace PythonEditor
                     settings.Indent = mode;
                     settings.Save();
                     UpdateSettingChecks();
-                    Say(L.T("Najava uvlake: ", "Indentation report: ") + indentItems[mode].Text);
+                    Say(L.T("Najava uvlake: ", "Indentation report: ") + indentItems[mode].Text.Replace("&", ""));
                 });
                 indentItems[mode] = item;
                 indentMenu.DropDownItems.Add(item);
