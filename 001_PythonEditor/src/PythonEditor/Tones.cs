@@ -15,10 +15,13 @@ namespace PythonEditor
         internal static void Play(int frequency, int milliseconds)
         {
             int samples = SampleRate * milliseconds / 1000;
+            // Mono's player leaves out the end of a sound that does not fill its buffer, so a
+            // tenth of a second of silence follows the tone.
+            int length = samples + SampleRate / 10;
             var stream = new MemoryStream();
             var writer = new BinaryWriter(stream, Encoding.ASCII);
             writer.Write(Encoding.ASCII.GetBytes("RIFF"));
-            writer.Write(36 + samples * 2);
+            writer.Write(36 + length * 2);
             writer.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
             writer.Write(16);
             writer.Write((short)1);              // PCM
@@ -28,11 +31,11 @@ namespace PythonEditor
             writer.Write((short)2);              // bytes a sample
             writer.Write((short)16);
             writer.Write(Encoding.ASCII.GetBytes("data"));
-            writer.Write(samples * 2);
-            for (int i = 0; i < samples; i++)
+            writer.Write(length * 2);
+            for (int i = 0; i < length; i++)
             {
                 // A short fade at both ends keeps the tone from clicking.
-                double fade = Math.Min(1.0, Math.Min(i, samples - i) / (SampleRate * 0.005));
+                double fade = Math.Max(0, Math.Min(1.0, Math.Min(i, samples - i) / (SampleRate * 0.005)));
                 writer.Write((short)(Math.Sin(2 * Math.PI * frequency * i / SampleRate) * 8000 * fade));
             }
             writer.Flush();
