@@ -80,33 +80,35 @@ namespace PythonEditor.Tests
         [Fact]
         public void IndentAndDedentLines()
         {
-            using (var window = new TestWindow("a\nb\n"))
+            using (var window = new TestWindow("a\nb\nc\n"))
             {
-                window.Editor.Select(0, 3);
+                // Two whole lines, as Shift+Down selects them: the line where the selection
+                // ends is left alone.
+                window.Editor.Select(0, 4);
                 Assert.True(window.Key(window.Editor, Keys.Tab));
-                Assert.Equal("    a\n    b\n", window.Code);
+                Assert.Equal("    a\n    b\nc\n", window.Code);
                 Assert.Equal("2 lines, indent 4", window.Said);
                 Assert.True(window.Key(window.Editor, Keys.Shift | Keys.Tab));
-                Assert.Equal("a\nb\n", window.Code);
+                Assert.Equal("a\nb\nc\n", window.Code);
                 window.Editor.Select(0, 0);
                 window.Press(Keys.Control | Keys.OemCloseBrackets);
-                Assert.Equal("    a\nb\n", window.Code);
+                Assert.Equal("    a\nb\nc\n", window.Code);
                 window.Press(Keys.Control | Keys.OemOpenBrackets);
-                Assert.Equal("a\nb\n", window.Code);
+                Assert.Equal("a\nb\nc\n", window.Code);
             }
         }
 
         [Fact]
         public void CommentAndUncomment()
         {
-            using (var window = new TestWindow("if x:\n    y()\n"))
+            using (var window = new TestWindow("if x:\n    y()\nz()\n"))
             {
-                window.Editor.Select(0, 12);
+                window.Editor.Select(0, 14);
                 window.Press(Keys.Control | Keys.K);
-                Assert.Equal("# if x:\n    # y()\n", window.Code);
+                Assert.Equal("# if x:\n    # y()\nz()\n", window.Code);
                 Assert.Equal("Commented", window.Said);
                 window.Press(Keys.Control | Keys.OemQuestion);
-                Assert.Equal("if x:\n    y()\n", window.Code);
+                Assert.Equal("if x:\n    y()\nz()\n", window.Code);
                 Assert.Equal("Uncommented", window.Said);
             }
         }

@@ -11,6 +11,7 @@ namespace PythonEditor.Tests
         {
             using (var window = new TestWindow("x = 1\n"))
             {
+                window.MoveTo(2);
                 window.Type("y = 2\n");
                 window.Answer("Cancel");
                 window.Press(Keys.Control | Keys.N);
@@ -20,6 +21,10 @@ namespace PythonEditor.Tests
                 Assert.Equal("", window.Code);
                 Assert.Equal("Untitled - Python Editor", window.Form.Text);
                 Assert.Contains("Save changes to program.py?", window.Dialogs[1]);
+                // The new document has nothing to undo, and Ctrl+Z leaves the program running.
+                window.Editor.Focus();
+                window.Press(Keys.Control | Keys.Z);
+                Assert.Equal("", window.Code);
             }
         }
 
@@ -29,8 +34,11 @@ namespace PythonEditor.Tests
             using (var window = new TestWindow())
             {
                 string other = window.Write("other.py", "a = 1\r\nb = 2\r\n");
+                int outputHeight = window.Output.Height;
                 window.Answer("Open", other);
                 window.Press(Keys.Control | Keys.O);
+                // Opening sets the fonts again; the output keeps the room the layout gave it.
+                Assert.Equal(outputHeight, window.Output.Height);
                 Assert.Equal("a = 1\nb = 2\n", window.Code);
                 Assert.Equal("Opened: other.py, 3 lines", window.Said);
                 Assert.Equal("Code: other.py", window.Editor.Announcer.BaseName);

@@ -83,6 +83,13 @@ namespace PythonEditor.Tests
                 window.Press(Keys.Alt | Keys.Shift | Keys.Y);
                 Assert.Contains("The chosen file is not a working Python 3.", window.Dialogs[2]);
                 Assert.Equal(python.Executable, Settings.Load().PythonPath);
+
+                // Another version: the status bar's name for the screen reader names it too.
+                string other = window.Write("python3.99", "#!/bin/sh\necho \"$0\"\necho 3.99.0\n");
+                System.Diagnostics.Process.Start("chmod", "+x " + other).WaitForExit();
+                window.Answer("Open", other);
+                window.Press(Keys.Alt | Keys.Shift | Keys.Y);
+                Assert.Equal("Python 3.99.0", window.Field<ToolStripStatusLabel>("pythonLabel").AccessibleName);
             }
         }
 

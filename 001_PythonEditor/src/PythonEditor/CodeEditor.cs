@@ -17,6 +17,10 @@ namespace PythonEditor
             Announcer = new Announcer(this, e => AccessibilityNotifyClients(e, -1));
         }
 
+        // Mono's rich text box counts each line break of the selection twice in SelectionLength;
+        // the selected text itself is right.
+        public override int SelectionLength => SelectedText.Length;
+
         public void Say(string message)
         {
             Announcer.Say(message);

@@ -439,6 +439,9 @@ namespace PythonEditor
             // The output and input use a font two points smaller than the editor, but never below
             // 9.
             output.Font = input.Font = new Font("Consolas", Math.Max(9, settings.FontSize - 2));
+            // Mono gives the output the height of one line when its font changes after the
+            // window is shown, so its panel lays it out again.
+            split.Panel2.PerformLayout();
             foreach (Control box in new Control[] { editor, output, input })
             {
                 box.BackColor = TextBack;
@@ -642,7 +645,7 @@ namespace PythonEditor
             {
                 python = PythonLocator.Find(settings.PythonPath);
                 pythonSearchDone = true;
-                if (python != null) { pythonLabel.Text = "Python " + python.Version; return true; }
+                if (python != null) { pythonLabel.Text = pythonLabel.AccessibleName = "Python " + python.Version; return true; }
             }
             var answer = Dialogs.Message(this,
                 L.T("Python nije pronađen na ovom računalu. Za pokretanje, provjeru i otklanjanje grešaka potreban je Python 3.\n\n" +
@@ -683,6 +686,7 @@ namespace PythonEditor
                 settings.PythonPath = chosen.Executable;
                 settings.Save();
                 pythonLabel.Text = "Python " + chosen.Version;
+                pythonLabel.AccessibleName = pythonLabel.Text;
                 Say(L.T("Odabran Python ", "Using Python ") + chosen.Version);
             }
         }
@@ -707,6 +711,7 @@ namespace PythonEditor
             loading = true;
             editor.Clear();
             loading = false;
+            editor.ClearUndo();                    // a new document has nothing to undo
             currentPath = null;
             modified = false;
             // New documents are saved with CRLF.
