@@ -24,6 +24,13 @@ namespace PythonEditor.Tests
         private readonly HashSet<Form> answered = new HashSet<Form>();
         private readonly System.Windows.Forms.Timer dialogTimer = new System.Windows.Forms.Timer { Interval = 50 };
 
+        // Mono's thread pool grows slowly, and each window's Python search holds a worker while
+        // two more read the probe's output; the tests run many windows in one process.
+        static TestWindow()
+        {
+            ThreadPool.SetMinThreads(32, 32);
+        }
+
         public TestWindow(string code = null, Action<Settings> setup = null)
         {
             Isolate();
