@@ -18,6 +18,8 @@ namespace PythonEditor {
             form.MaximizeBox = false;
             form.ShowInTaskbar = false;
             form.Font = SystemFonts.MessageBoxFont;
+            // Each read of MessageBoxFont makes a new font, and disposing the form leaves it alive.
+            form.Disposed += delegate { form.Font.Dispose(); };
             // Layout scales with the message box font set above.
             form.AutoScaleMode = AutoScaleMode.Font;
             form.KeyPreview = true;
@@ -104,8 +106,10 @@ namespace PythonEditor {
                     Location = new Point(12, 12), Size = new Size(536, 190),
                     Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
                     AccessibleName = caption, BackColor = SystemColors.Window,
-                    Font = new Font(SystemFonts.MessageBoxFont.FontFamily, 11) };
+                    Font = new Font(form.Font.FontFamily, 11) };
                 form.Controls.Add(box);
+                // Like the form's, the body's own font outlives the form unless disposed.
+                form.Disposed += delegate { box.Font.Dispose(); };
 
                 List<Tuple<string, DialogResult>> defs = new List<Tuple<string, DialogResult>>();
                 if (buttons == MessageBoxButtons.YesNo) {
@@ -177,6 +181,7 @@ namespace PythonEditor {
                     Location = new Point(664, 500), Width = 84,
                     Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
                 form.Controls.AddRange(new Control[] { box, close });
+                form.Disposed += delegate { box.Font.Dispose(); };
                 // One button is both default and cancel, so Enter and Escape both close the
                 // window.
                 form.CancelButton = close; form.AcceptButton = close;

@@ -61,14 +61,15 @@ namespace PythonEditor
                 {
                     // A newline ends the scan of a single-quoted string - it cannot
                     // legally continue - which also makes scanning robust against a
-                    // file with one stray quote in it.
+                    // file with one stray quote in it. That newline then ends the
+                    // statement too, below.
                     if (c == '\\') i++;
                     else if (triple)
                     {
                         if (c == quote && Matches(code, i, quote, 3)) { quote = '\0'; triple = false; i += 2; }
                     }
                     else if (c == quote || c == '\n') quote = '\0';
-                    continue;
+                    if (quote != '\0' || c != '\n') continue;
                 }
 
                 switch (c)

@@ -222,14 +222,20 @@ namespace PythonEditor
                 // -u turns off Python's output buffering. The prompt 'Ime: ' has no newline, so a
                 // buffered pipe would hold it back and the prompt wait would time out.
                 run.Start(python.Executable, "-u " + PythonTools.Quote(file), folder);
-                Require(prompt.WaitOne(10000), "no input prompt");
-                run.WriteLine("Ana");
-                Require(done.WaitOne(10000), "did not finish");
-                Require(outText.ToString().Contains("Bok Ana"), "input not received: " + outText);
-                CodeError error = PythonTools.ParseTraceback(errText.ToString(), file);
-                Require(exit != 0 && error != null && error.Line == 3 && error.Message.StartsWith("NameError"),
-                    "traceback: " + errText);
-                log.AppendLine("  " + error.Message);
+                // A failed check throws, so the child that may still wait for input is killed
+                // in finally.
+                try
+                {
+                    Require(prompt.WaitOne(10000), "no input prompt");
+                    run.WriteLine("Ana");
+                    Require(done.WaitOne(10000), "did not finish");
+                    Require(outText.ToString().Contains("Bok Ana"), "input not received: " + outText);
+                    CodeError error = PythonTools.ParseTraceback(errText.ToString(), file);
+                    Require(exit != 0 && error != null && error.Line == 3 && error.Message.StartsWith("NameError"),
+                        "traceback: " + errText);
+                    log.AppendLine("  " + error.Message);
+                }
+                finally { run.Kill(); }
             });
 
             failures += Test("debugger", delegate()
@@ -243,7 +249,8 @@ namespace PythonEditor
                     + "for i in range(3):\n"
                     + "    total += square(i)\n"
                     + "print('total', total)\n");
-                PdbSession session = new PdbSession(file);
+                // Disposing stops the debugger, also when a failed check ends the test early.
+                using PdbSession session = new PdbSession(file);
                 List<DebugStop> stops = new List<DebugStop>();
                 StringBuilder printed = new StringBuilder();
                 AutoResetEvent stopped = new AutoResetEvent(false);
@@ -312,7 +319,7 @@ namespace PythonEditor
             failures += Test("debugger exception", delegate()
             {
                 string file = Write(folder, "crash.py", "a = 1\nb = 0\nprint(a / b)\n");
-                PdbSession session = new PdbSession(file);
+                using PdbSession session = new PdbSession(file);
                 AutoResetEvent stopped = new AutoResetEvent(false);
                 DebugStop last = null;
                 session.Stopped += delegate(DebugStop stop) { last = stop; stopped.Set(); };
