@@ -10,7 +10,7 @@ namespace PythonEditor.Tests
         [Fact]
         public void RunAnswersInputAndMarksTheErrorLine()
         {
-            using (var window = new TestWindow("name = input('Name? ')\nprint('Hi', name)\nprint(x)\n"))
+            using (var window = new TestWindow("name = input('Name? ')\nprint('Hi ' + name)\nprint(x)\n"))
             {
                 window.Press(Keys.F5);
                 window.WaitFor(() => window.Input.Focused && window.Said.StartsWith("The program is waiting"), "the question");
@@ -20,8 +20,8 @@ namespace PythonEditor.Tests
                 window.WaitFor(() => window.Said.StartsWith("The program ended"), "the end");
                 Assert.Equal("The program ended with an error on line 3: NameError: name 'x' is not defined. F8 shows the error. Escape returns to the code.", window.Said);
                 Assert.Contains("Name? Ana\r\n", window.Output.Text);
-                // Python writes the line break apart from the text, so the traceback from the
-                // other stream may come between them.
+                // Python writes each piece of a print apart, so the traceback from the other
+                // stream may come between them; one piece and no line break are checked.
                 Assert.Contains("Hi Ana", window.Output.Text);
                 Assert.Contains("--- Finished, exit code 1 ---", window.Output.Text);
                 Assert.Equal(3, window.Field<System.Collections.Generic.List<CodeError>>("errors")[0].Line);
