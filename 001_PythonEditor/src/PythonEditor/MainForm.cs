@@ -685,8 +685,7 @@ namespace PythonEditor
                 pythonSearchDone = true;
                 settings.PythonPath = chosen.Executable;
                 settings.Save();
-                pythonLabel.Text = "Python " + chosen.Version;
-                pythonLabel.AccessibleName = pythonLabel.Text;
+                pythonLabel.Text = pythonLabel.AccessibleName = "Python " + chosen.Version;
                 Say(L.T("Odabran Python ", "Using Python ") + chosen.Version);
             }
         }
