@@ -66,7 +66,7 @@ namespace PythonEditor
         public MainForm(Settings settings, string path)
         {
             this.settings = settings;
-            Text = "Python Editor";
+            Text = AppInfo.Name;
             Width = 1100;
             Height = 760;
             StartPosition = FormStartPosition.CenterScreen;
@@ -392,7 +392,7 @@ namespace PythonEditor
                 Item(L.T("&Tipkovnički prečaci", "&Keyboard shortcuts"), Keys.F1, ShowHelp),
                 Item(L.T("&Povijest poruka", "Message &history"), Keys.Control | Keys.M, ShowMessageHistory),
                 Item(L.T("&O programu", "&About"), Keys.Control | Keys.F1, () =>
-                    Dialogs.ShowText(this, L.T("O programu", "About"), "Python Editor 1.0\n" + AppInfo.Description + "\n\n" + PythonDescription(), settings.FontSize)));
+                    Dialogs.ShowText(this, L.T("O programu", "About"), AppInfo.Name + " " + AppInfo.Version + "\n" + AppInfo.Description + "\n\n" + PythonDescription(), settings.FontSize)));
 
             UpdateSettingChecks();
         }
@@ -654,10 +654,10 @@ namespace PythonEditor
                     "Python was not found on this computer. Running, checking and debugging need Python 3.\n\n" +
                     "Yes: open python.org to download it (tick \"Add python.exe to PATH\" while installing).\n" +
                     "No: choose python.exe yourself.\nCancel: close this message."),
-                "Python Editor", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning);
+                AppInfo.Name, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning);
             if (answer == DialogResult.Yes)
             {
-                try { Process.Start("https://www.python.org/downloads/windows/"); } catch { }
+                try { Process.Start(AppInfo.PythonDownload); } catch { }
             }
             else if (answer == DialogResult.No)
             {
@@ -678,7 +678,7 @@ namespace PythonEditor
                 var chosen = PythonLocator.Probe(dialog.FileName, null);
                 if (chosen == null)
                 {
-                    Dialogs.Message(this, L.T("Odabrana datoteka nije ispravan Python 3.", "The chosen file is not a working Python 3."), "Python Editor", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    Dialogs.Message(this, L.T("Odabrana datoteka nije ispravan Python 3.", "The chosen file is not a working Python 3."), AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
                 python = chosen;
@@ -698,7 +698,7 @@ namespace PythonEditor
             settings.Save();
             Dialogs.Message(this, settings.Language == "hr"
                 ? "Jezik će biti hrvatski nakon ponovnog pokretanja programa."
-                : "The language will be English after you restart the program.", "Python Editor");
+                : "The language will be English after you restart the program.", AppInfo.Name);
         }
 
         // ---- Files -------------------------------------------------------------------------
@@ -729,7 +729,7 @@ namespace PythonEditor
         private bool ConfirmDiscard()
         {
             if (!modified) return true;
-            var answer = Dialogs.Message(this, L.T("Spremiti promjene u ", "Save changes to ") + DisplayName + "?", "Python Editor", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+            var answer = Dialogs.Message(this, L.T("Spremiti promjene u ", "Save changes to ") + DisplayName + "?", AppInfo.Name, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
             if (answer == DialogResult.Cancel) return false;
             // Yes counts only if the save succeeds. A failed or cancelled save keeps the document
             // open.
@@ -781,7 +781,7 @@ namespace PythonEditor
             catch (Exception e)
             {
                 loading = false;
-                Dialogs.Message(this, e.Message, "Python Editor", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Dialogs.Message(this, e.Message, AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -820,7 +820,7 @@ namespace PythonEditor
             }
             catch (Exception e)
             {
-                Dialogs.Message(this, e.Message, "Python Editor", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Dialogs.Message(this, e.Message, AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }
         }
@@ -829,7 +829,7 @@ namespace PythonEditor
 
         private void UpdateTitle()
         {
-            Text = (modified ? "*" : "") + DisplayName + " - Python Editor";
+            Text = (modified ? "*" : "") + DisplayName + " - " + AppInfo.Name;
             editor.Announcer.BaseName = L.T("Kod: ", "Code: ") + DisplayName;
         }
 
@@ -1625,7 +1625,7 @@ namespace PythonEditor
             }
             catch (Exception e)
             {
-                Dialogs.Message(this, e.Message, "Python Editor", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Dialogs.Message(this, e.Message, AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
             runProcess = process;
@@ -1696,7 +1696,7 @@ namespace PythonEditor
             }
             catch (Exception e)
             {
-                Dialogs.Message(this, e.Message, "Python Editor", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Dialogs.Message(this, e.Message, AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -1778,7 +1778,7 @@ namespace PythonEditor
             catch (Exception e)
             {
                 debug = null;
-                Dialogs.Message(this, e.Message, "Python Editor", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Dialogs.Message(this, e.Message, AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
             SetState(L.T("Otklanjanje grešaka", "Debugging"));
@@ -1903,7 +1903,7 @@ namespace PythonEditor
             if (!RequirePause()) return;
             // One print per variable keeps multi-line values (lists, dicts) in one field;
             // each value is limited so a huge structure cannot flood the window.
-            debug.Query("!print('\\n'.join('%s = %s' % (k, repr(v)[:300]) for k, v in sorted(locals().items()) if not k.startswith('__')) or '-')", answer => UI(() =>
+            debug.Query(PdbSession.LocalsCommand, answer => UI(() =>
             {
                 var lines = answer.Replace("\r", "").Split('\n').Where(l => l.Length > 0).ToList();
                 // The query prints "-" when there are no variables, so a lone "-" means an empty

@@ -45,13 +45,13 @@ namespace PythonEditor
             {
                 Directory.CreateDirectory(AppInfo.DataFolder);
                 File.AppendAllText(Path.Combine(AppInfo.DataFolder, "error.log"),
-                    DateTime.Now + " 1.0" + Environment.NewLine
+                    DateTime.Now + " " + AppInfo.Version + Environment.NewLine
                     + error.ToString() + Environment.NewLine + Environment.NewLine);
             }
             catch { }
             Dialogs.Message(L.T("Dogodila se neočekivana greška; zapisana je u error.log.\n\n",
                     "An unexpected error occurred; it was written to error.log.\n\n") + error.Message,
-                "Python Editor", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 }

@@ -287,8 +287,7 @@ namespace PythonEditor
                 // Prints the locals one per line as name = repr. Each repr is cut to 300
                 // characters, names starting with __ are skipped, and - is printed when none
                 // remain.
-                Require(session.Query("!print('\\n'.join('%s = %s' % (k, repr(v)[:300]) "
-                    + "for k, v in sorted(locals().items()) if not k.startswith('__')) or '-')",
+                Require(session.Query(PdbSession.LocalsCommand,
                     delegate(string answer) { locals = answer; answered.Set(); }), "query refused");
                 // The && keeps Contains from running on null when no answer came.
                 Require(answered.WaitOne(10000) && locals.Contains("n = 0"), "locals: " + locals);

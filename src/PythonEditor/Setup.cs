@@ -15,7 +15,7 @@ namespace PythonEditor
             if (!Directory.Exists(folder)) return 0;
             if (!quiet && Dialogs.Message(L.T("Ukloniti postavke i podatke programa Python Editor s ovog računala?\n\n",
                         "Remove the settings and data of Python Editor from this computer?\n\n") + folder,
-                    "Python Editor", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                    AppInfo.Name, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 return 1;
             try
             {
@@ -24,11 +24,11 @@ namespace PythonEditor
             catch (Exception e)
             {
                 if (!quiet) Dialogs.Message(L.T("Uklanjanje nije uspjelo: ", "The removal failed: ") + e.Message,
-                    "Python Editor", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return 1;
             }
             if (!quiet) Dialogs.Message(L.T("Podaci programa su uklonjeni.", "The program's data was removed."),
-                "Python Editor", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
             return 0;
         }
     }
