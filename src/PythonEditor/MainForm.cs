@@ -14,7 +14,7 @@ namespace PythonEditor
 {
     // Accessible Python editor. The whole application is one window: the code editor on
     // top, the program output and its input field below. Everything is reachable from
-    // the menus and from keyboard shortcutsl F7 checks syntax, F10/F11 step through the
+    // the menus and from keyboard shortcuts: F7 checks syntax, F10/F11 step through the
     // running program and read what happens, F8 reads an error as a document.
     internal sealed class MainForm : Form
     {
@@ -188,7 +188,7 @@ namespace PythonEditor
         private ToolStripMenuItem Item(string text, Keys keys, Action action, string display = null)
         {
             var item = new ToolStripMenuItem(text);
-            if (keys != Keys.None && keys != Keys.None) item.ShortcutKeys = keys;
+            if (keys != Keys.None) item.ShortcutKeys = keys;
             if (display != null) item.ShortcutKeyDisplayString = display;
             var shown = display ?? (keys != Keys.None ? ShortcutText(keys) : null);
             if (shown != null) item.ShortcutKeyDisplayString = shown;
@@ -293,8 +293,8 @@ namespace PythonEditor
                 }),
                 Item(L.T("Po&novi", "&Redo"), Keys.Control | Keys.Y, () => { if (editor.Focused) editor.Redo(); }),
                 new ToolStripSeparator(),
-                Item(L.T("&Izreži", "Cu&t"), Keys.Control | Keys.X, () => { var box = FocusedText(); box?.Cut(); }),
-                Item(L.T("&Kopiraj", "&Copy"), Keys.Control | Keys.C, () => { var box = FocusedText(); box?.Copy(); }),
+                Item(L.T("&Izreži", "Cu&t"), Keys.Control | Keys.X, () => FocusedText()?.Cut()),
+                Item(L.T("&Kopiraj", "&Copy"), Keys.Control | Keys.C, () => FocusedText()?.Copy()),
                 Item(L.T("&Zalijepi", "&Paste"), Keys.Control | Keys.V, () =>
                 {
                     var box = FocusedText();
@@ -1838,13 +1838,13 @@ namespace PythonEditor
                 debugLine = stop.Line - 1;
                 GoToLine(stop.Line, Leading(LineText(Math.Max(0, stop.Line - 1))).Length, true);
             }
-            string message2 = ours ? L.T("Redak ", "Line ") + stop.Line
+            string location = ours ? L.T("Redak ", "Line ") + stop.Line
                                    : Path.GetFileName(stop.File) + L.T(", redak ", ", line ") + stop.Line;
             string function = string.IsNullOrEmpty(stop.Function) || stop.Function == "<module>" ? "" : L.T(", funkcija ", ", function ") + stop.Function;
             string text;
-            if (stop.Exception) text = L.T("Iznimka: ", "Exception: ") + (stop.ExceptionText ?? "") + ". " + message2 + function + ". " + L.T("F8 prikazuje grešku, Ctrl+Shift+V varijable, Shift+F5 zaustavlja.", "F8 shows the error, Ctrl+Shift+V variables, Shift+F5 stops.");
-            else if (stop.Returning) text = L.T("Povratak iz funkcije ", "Returning from ") + stop.Function + (stop.ReturnValue != null ? L.T(", vrijednost ", ", value ") + stop.ReturnValue : "") + ". " + message2;
-            else text = message2 + function + ": " + (stop.Code ?? "").Trim();
+            if (stop.Exception) text = L.T("Iznimka: ", "Exception: ") + (stop.ExceptionText ?? "") + ". " + location + function + ". " + L.T("F8 prikazuje grešku, Ctrl+Shift+V varijable, Shift+F5 zaustavlja.", "F8 shows the error, Ctrl+Shift+V variables, Shift+F5 stops.");
+            else if (stop.Returning) text = L.T("Povratak iz funkcije ", "Returning from ") + stop.Function + (stop.ReturnValue != null ? L.T(", vrijednost ", ", value ") + stop.ReturnValue : "") + ". " + location;
+            else text = location + function + ": " + (stop.Code ?? "").Trim();
             if (!ours) text += ". " + L.T("To nije tvoja datoteka; Shift+F11 vraća natrag.", "This is not your file; Shift+F11 returns.");
             // The caret move above already announced the line itself; speak the reason.
             Later(80, () => Say(text));
@@ -1975,7 +1975,7 @@ namespace PythonEditor
         {
             // This text is kept by hand, so a shortcut changed in BuildMenu must also be changed
             // here in both languages.
-            string key = L.T(
+            string help = L.T(
 @"PYTHON EDITOR 1.0 – TIPKOVNIČKI PREČACI
 
 Svaka naredba iz izbornika ima prečac; prečac piše i uz naredbu u izborniku.
@@ -2149,7 +2149,7 @@ Messages
   with the arrow keys (line by line, letter by letter) and can be copied;
   Tab reaches the buttons, Enter chooses the first, Escape closes. All
   spoken messages are kept: Ctrl+M opens them, newest first.");
-            Dialogs.ShowText(this, L.T("Tipkovnički prečaci", "Keyboard shortcuts"), key, settings.FontSize);
+            Dialogs.ShowText(this, L.T("Tipkovnički prečaci", "Keyboard shortcuts"), help, settings.FontSize);
         }
     }
 }

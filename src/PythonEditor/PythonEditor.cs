@@ -138,9 +138,9 @@ namespace PythonEditor
 				try
 				{
 					if (!Directory.Exists(root)) continue;
-					foreach (string side in Directory.GetDirectories(root, "Python3*").OrderByDescending(f => f))
+					foreach (string folder in Directory.GetDirectories(root, "Python3*").OrderByDescending(f => f))
 					{
-						string exe = Path.Combine(side, "python.exe");
+						string exe = Path.Combine(folder, "python.exe");
 						if (File.Exists(exe)) paths.Add(exe);
 					}
 				}
