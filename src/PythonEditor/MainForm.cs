@@ -189,7 +189,6 @@ namespace PythonEditor
         {
             var item = new ToolStripMenuItem(text);
             if (keys != Keys.None) item.ShortcutKeys = keys;
-            if (display != null) item.ShortcutKeyDisplayString = display;
             var shown = display ?? (keys != Keys.None ? ShortcutText(keys) : null);
             if (shown != null) item.ShortcutKeyDisplayString = shown;
             item.AccessibleName = text.Replace("&", "") + (shown != null ? "  " + shown : "");
